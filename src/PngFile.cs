@@ -153,6 +153,14 @@ namespace Rendario.Imaging.RawImage
 
 
         /// <summary>
+        /// Returns the watermark of the pixels as stored.
+        /// </summary>
+        private String CalculateWatermark()
+        {
+            return Watermark.Calculate(m_pixelData);
+        }
+
+        /// <summary>
         /// WIC query path for a PNG text chunk. Save writes the bare checksum here, and the
         /// constructor looks for it between PrivateChecksum tags.
         /// </summary>

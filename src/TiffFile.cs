@@ -253,6 +253,22 @@ namespace Rendario.Imaging.RawImage
         }
 
         /// <summary>
+        /// Returns the watermark of the given pixels.
+        /// </summary>
+        private String CalculateWatermark(Byte[] data)
+        {
+            return Watermark.Calculate(data);
+        }
+
+        /// <summary>
+        /// Returns the watermark of the given pixels at half size, as older files have it.
+        /// </summary>
+        private String CalculateHalfWatermark(Byte[] data, int width, int height, int stride)
+        {
+            return Watermark.CalculateHalf(data, width, height, stride);
+        }
+
+        /// <summary>
         /// Strings for the various Rendario private TAGS with the public Tiff
         /// </summary>
         const string Tag34680 = "34680";
