@@ -133,7 +133,7 @@ namespace Rendario.Imaging.RawImage
             
             // The checksum is set after the frame has been added to the encoder, so it goes into
             // the same metadata object that the frame refers to.
-            metadata.SetQuery(RENDARIO_METADATA_KEY, pvtChecksum);
+            metadata.SetQuery(RENDARIO_METADATA_KEY, "<PrivateChecksum>" + pvtChecksum + "</PrivateChecksum>");
 
             // Save the image
             encoder.Save(stream);
@@ -161,8 +161,8 @@ namespace Rendario.Imaging.RawImage
         }
 
         /// <summary>
-        /// WIC query path for a PNG text chunk. Save writes the bare checksum here, and the
-        /// constructor looks for it between PrivateChecksum tags.
+        /// WIC query path for a PNG text chunk. Save writes the checksum here between
+        /// PrivateChecksum tags, where the constructor looks for it.
         /// </summary>
         static String RENDARIO_METADATA_KEY = "/Text/RendarioXmlPrivateData";
 
