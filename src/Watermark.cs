@@ -30,12 +30,13 @@ namespace Rendario.Imaging.RawImage
 
         /// <summary>
         /// Returns the watermark of the image at half size: every second pixel of every second
-        /// row, starting with the first, rows being stride bytes apart and a pixel stride / width
-        /// bytes.
+        /// row, starting with the first. Rows are data.Length / height bytes apart, not stride:
+        /// an Indexed8 TIFF hands on its indices tripled with the source's one-byte stride.
         /// </summary>
         internal static String CalculateHalf(Byte[] data, int width, int height, int stride)
         {
-            int pixelSize = stride / width;
+            int rowSize = data.Length / height;
+            int pixelSize = rowSize / width;
             int halfWidth = (width + 1) / 2;
             int halfHeight = (height + 1) / 2;
             Byte[] half = new Byte[halfWidth * halfHeight * pixelSize];
@@ -45,7 +46,7 @@ namespace Rendario.Imaging.RawImage
             {
                 for (int x = 0; x < width; x += 2)
                 {
-                    Array.Copy(data, y * stride + x * pixelSize, half, j, pixelSize);
+                    Array.Copy(data, y * rowSize + x * pixelSize, half, j, pixelSize);
                     j += pixelSize;
                 }
             }
