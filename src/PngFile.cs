@@ -46,8 +46,8 @@ namespace Rendario.Imaging.RawImage
             }
 
             // Save image info
-            m_width = (int)source.PixelWidth;
-            m_height = (int)source.PixelHeight;
+            m_width = source.PixelWidth;
+            m_height = source.PixelHeight;
             m_pixelFormat = source.Format;
             
             // Only Gray8, Indexed8 and Bgr24 are accepted. Any other format throws before pixel
@@ -102,12 +102,12 @@ namespace Rendario.Imaging.RawImage
             
             // Must use the same packed-row formula as the constructor so that the buffer length
             // matches m_height * stride.
-            int stride = (m_width * (int)m_pixelFormat.BitsPerPixel / 8);
+            int stride = (m_width * m_pixelFormat.BitsPerPixel / 8);
 
             // The Gray256 palette is passed whatever the pixel format is.
-            System.Windows.Media.Imaging.BitmapSource bmp = BitmapSource.Create(
-            (int)m_width,
-            (int)m_height,
+            BitmapSource bmp = BitmapSource.Create(
+            m_width,
+            m_height,
             100, 100,
             m_pixelFormat,
             BitmapPalettes.Gray256,

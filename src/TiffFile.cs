@@ -27,7 +27,7 @@ namespace Rendario.Imaging.RawImage
             // Save image info
             m_width = source.PixelWidth;
             m_height = source.PixelHeight;
-            m_pixelFormat = (PixelFormat)source.Format;
+            m_pixelFormat = source.Format;
             
             // Accepts Indexed8, Gray8, Gray16, Rgb24 and Bgr24. Anything else throws before pixel
             // data is copied.
@@ -146,7 +146,7 @@ namespace Rendario.Imaging.RawImage
 
             // Destination
 
-            int stride = (m_width * (int)m_pixelFormat.BitsPerPixel / 8);
+            int stride = (m_width * m_pixelFormat.BitsPerPixel / 8);
 
             BitmapSource bmp = BitmapSource.Create(
             m_width, 
