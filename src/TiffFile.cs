@@ -57,23 +57,23 @@ namespace Rendario.Imaging.RawImage
             int length = source.PixelHeight * stride;
             m_pixelData = new byte[length];
             source.CopyPixels(m_pixelData, stride, 0);
-            byte[] dstStride = m_pixelData;
+            byte[] dstPixelData = m_pixelData;
 
             if(m_pixelFormat == PixelFormats.Bgr24)
             {
-                dstStride = new byte[length];
+                dstPixelData = new byte[length];
                 // Swaps the first and third byte of every 3-byte pixel across the whole buffer.
                 // The loop relies on length being a multiple of 3.
                 uint cnt = (uint)(length/3);
                 for(int i = 2; cnt > 0; i+=3)
                 {
-                    dstStride[i - 2] = m_pixelData[i];
-                    dstStride[i - 1] = m_pixelData[i - 1];
-                    dstStride[i] = m_pixelData[i - 2];
+                    dstPixelData[i - 2] = m_pixelData[i];
+                    dstPixelData[i - 1] = m_pixelData[i - 1];
+                    dstPixelData[i] = m_pixelData[i - 2];
                     cnt--;
                 }
 
-                m_pixelData = dstStride;
+                m_pixelData = dstPixelData;
                 m_pixelFormat = PixelFormats.Rgb24;
             }
             
@@ -85,15 +85,15 @@ namespace Rendario.Imaging.RawImage
             {
                 // This expanded buffer is used only for the watermark check. m_pixelData keeps the
                 // one-byte-per-pixel data, which is relabelled below as Gray8.
-                dstStride = new byte[length*3];
+                dstPixelData = new byte[length*3];
 
                 int i = 0;
                 int j = 0;
                 while(i < length) 
                 {
-                    dstStride[j] = m_pixelData[i];
-                    dstStride[j+1] = m_pixelData[i];
-                    dstStride[j+2] = m_pixelData[i];
+                    dstPixelData[j] = m_pixelData[i];
+                    dstPixelData[j+1] = m_pixelData[i];
+                    dstPixelData[j+2] = m_pixelData[i];
                     j += 3; i += 1;
                 }
 
@@ -102,7 +102,7 @@ namespace Rendario.Imaging.RawImage
 
             // For Indexed8 sources the checksum covers the tripled buffer. For all other formats
             // it covers m_pixelData.
-            String generatedWaterMark = CalculateWatermark(dstStride);
+            String generatedWaterMark = CalculateWatermark(dstPixelData);
 
             // Without an ImageUniqueID the image is never valid, and the half-size check is
             // skipped.
@@ -120,7 +120,7 @@ namespace Rendario.Imaging.RawImage
                 {
                     // Falls back to the half-size watermark when the full-size one does not match.
                     // The row stride of the source is passed in.
-                    generatedWaterMark = CalculateHalfWatermark(dstStride, m_width, m_height, stride);
+                    generatedWaterMark = CalculateHalfWatermark(dstPixelData, m_width, m_height, stride);
                 }
 
                 // This repeats the comparison for whichever watermark was computed last. When the
