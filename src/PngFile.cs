@@ -81,8 +81,6 @@ namespace Rendario.Imaging.RawImage
             }
 
             m_isValidRendarioImage = (generatedRendarioPvtChecksum == fileRendarioPvtChecksum);
-            
-            return;
         }
 
         /// <summary>
@@ -137,7 +135,6 @@ namespace Rendario.Imaging.RawImage
 
             // Save the image
             encoder.Save(stream);
-            return;
         }
 
         /// <summary>

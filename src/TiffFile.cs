@@ -200,9 +200,6 @@ namespace Rendario.Imaging.RawImage
 
             // Save the TIFF
             encoder.Save(stream);
-            // Keeps this instance reachable until the encoder has finished writing.
-            GC.KeepAlive(this);
-            return;
         }
 
         #region private private functions
@@ -214,11 +211,8 @@ namespace Rendario.Imaging.RawImage
             // The tag is defined as an integer in the range 0-65535, matching 
             // the normal range for an IFD directory item.
              
-            String s = metadata.GetQuery(
+            return metadata.GetQuery(
                     "/ifd/{ushort=" + tag + "}") as String;
-            
-            GC.KeepAlive(this);
-            return(s);
         }
 
         /// <summary>
@@ -248,8 +242,6 @@ namespace Rendario.Imaging.RawImage
             {
                 metadata.RemoveQuery(s);                    // remove property if new value is empty
             }
-            GC.KeepAlive(this);
-            return;
         }
 
         /// <summary>
