@@ -95,7 +95,7 @@ namespace Rendario.Imaging.RawImage
                 new BitmapMetadata("png");
 
             
-            // Create encoder wel
+            // Create encoder
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             
             // Must use the same packed-row formula as the constructor so that the buffer length

@@ -114,8 +114,8 @@ namespace Rendario.Imaging.RawImage
             {
                 m_validRendarioImage = (generatedWaterMark == originalWaterMark);
 
-                // If not full size, check waymark from half-sized image -- for
-                // backwards compatability
+                // If not full size, check watermark from half-sized image -- for
+                // backwards compatibility
                 if (!m_validRendarioImage)
                 {
                     // Falls back to the half-size watermark when the full-size one does not match.
@@ -202,7 +202,7 @@ namespace Rendario.Imaging.RawImage
             encoder.Save(stream);
         }
 
-        #region private private functions
+        #region private functions
 
         // Reads a certain type of XML-encoded Rendario-specific metadata.  
         private string ReadRendarioSpecificMetadata(BitmapMetadata metadata, string tag)
