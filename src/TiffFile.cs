@@ -253,11 +253,13 @@ namespace Rendario.Imaging.RawImage
         }
 
         /// <summary>
-        /// Returns the watermark of the given pixels at half size, as older files have it.
+        /// Returns the watermark of the given pixels at half size, as older files have it. The
+        /// stride is not used: an Indexed8 image hands on its indices tripled with the source's
+        /// one-byte stride, so the rows are taken from the data.
         /// </summary>
         private String CalculateHalfWatermark(Byte[] data, int width, int height, int stride)
         {
-            return Watermark.CalculateHalf(data, width, height, stride);
+            return Watermark.CalculateHalf(data, width, height);
         }
 
         /// <summary>

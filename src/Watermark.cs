@@ -30,10 +30,9 @@ namespace Rendario.Imaging.RawImage
 
         /// <summary>
         /// Returns the watermark of the image at half size: every second pixel of every second
-        /// row, starting with the first. Rows are data.Length / height bytes apart, not stride:
-        /// an Indexed8 TIFF hands on its indices tripled with the source's one-byte stride.
+        /// row, starting with the first, rows being data.Length / height bytes apart.
         /// </summary>
-        internal static String CalculateHalf(Byte[] data, int width, int height, int stride)
+        internal static String CalculateHalf(Byte[] data, int width, int height)
         {
             int rowSize = data.Length / height;
             int pixelSize = rowSize / width;

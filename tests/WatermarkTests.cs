@@ -25,11 +25,11 @@ namespace Rendario.Imaging.RawImage.Tests
                 5, 6,   98, 99,   7, 8,
             };
 
-            String watermark = Watermark.CalculateHalf(pixels, 3, 3, 6);
+            String watermark = Watermark.CalculateHalf(pixels, 3, 3);
 
             Assert.Equal(Watermark.Calculate(new Byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }), watermark);
 
-            // An Indexed8 TIFF passes its 3 x 3 indices tripled, with the one-byte source stride.
+            // An Indexed8 TIFF passes its 3 x 3 indices tripled.
             Byte[] tripled = new Byte[27];
             for (int i = 0; i < tripled.Length; i++)
             {
@@ -37,7 +37,7 @@ namespace Rendario.Imaging.RawImage.Tests
             }
 
             Assert.Equal(Watermark.Calculate(new Byte[] { 1, 1, 1, 3, 3, 3, 7, 7, 7, 9, 9, 9 }),
-                Watermark.CalculateHalf(tripled, 3, 3, 3));
+                Watermark.CalculateHalf(tripled, 3, 3));
         }
     }
 }
